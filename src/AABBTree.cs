@@ -298,8 +298,6 @@ namespace Convexify
       --s_depth;
     }
 
-    private static float[] s_dist = new float[2] { float.MaxValue, float.MaxValue };
-
     private void TraceRecursive(int nodeIndex, Vector3 start, Vector3 dir, ref float outT, ref float outU,
                                 ref float outV, ref float outW, ref float faceSign, ref int faceIndex)
     {
@@ -310,6 +308,7 @@ namespace Convexify
         // find closest node and intersect that first
         Node leftChild = _nodes[node._childIndex];
         Node rightChild = _nodes[node._childIndex + 1];
+        Span<float> s_dist = stackalloc float[2];
 
         // Reset before both box tests, so a missed box stays at MaxValue and sorts as the furthest
         // child.

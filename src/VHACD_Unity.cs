@@ -29,7 +29,7 @@ namespace Convexify
 
         internal static void CopySignedMantissa(this Googol A, out ulong[] mantissa)
         {
-            mantissa = A._mantissa;
+            mantissa = (ulong[]) A._mantissa.Clone();
             if (A._sign != 0)
                 NegateMantissa(mantissa);
         }
@@ -221,7 +221,7 @@ namespace Convexify
                 }
             }
 
-            dst[0] = carrier;
+            dst[baseIndex] = carrier;
         }
     }
 

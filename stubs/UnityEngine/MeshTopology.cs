@@ -1,0 +1,8 @@
+// Stand-in for the Unity engine's MeshTopology: the one value the library uses.
+namespace UnityEngine
+{
+    public enum MeshTopology
+    {
+        Triangles = 0
+    }
+}

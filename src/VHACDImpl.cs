@@ -18,7 +18,7 @@ namespace Convexify
         /// <summary>
         /// Relative distance below which ConvexHullInternal takes a point as lying on the hull.
         /// </summary>
-        private const double HullDistanceTolerance = 0.0001;
+        internal const double HullDistanceTolerance = 0.0001;
 
         /// <summary>
         /// The result of the last Compute, a new list each time.
@@ -29,6 +29,7 @@ namespace Convexify
         private List<Triangle> _indices;
         private Vector3 _center;
         private float _scale;
+        private AABBTree _aabbTree;
 
         public void Compute(List<Vector3> vertices, List<int> indices, Parameters p)
         {
@@ -39,8 +40,21 @@ namespace Convexify
                 return;
             }
 
-            var hull = new ConvexHullInternal(_vertices, HullDistanceTolerance, p.MaxNumVerticesPerCH);
-            AddOutputHull(hull);
+            _aabbTree = new AABBTree(_vertices, _indices);
+            var volume = new Volume();
+            volume.Voxelize(_vertices, _indices, p.Resolution, p.FillMode, _aabbTree);
+            var root = new VoxelHull(volume);
+
+            var hulls = new List<ConvexHull>();
+            if (root._convexHull.Points != null)
+            {
+                hulls.Add(root._convexHull);
+            }
+
+            foreach (var hull in hulls)
+            {
+                AddOutputHull(hull, p, volume._scale);
+            }
         }
 
         /// <summary>
@@ -91,58 +105,96 @@ namespace Convexify
         }
 
         /// <summary>
-        /// Scales the hull back to the input's space and adds it to the output, numbered in order.
+        /// Rebuilds the hull with at most MaxNumVerticesPerCH points where it has more or where
+        /// ShrinkWrap first moves its points onto the input surface within one voxel, scales it back
+        /// to the input's space and adds it to the output, numbered in order.
         /// </summary>
-        private void AddOutputHull(ConvexHullInternal hull)
+        private void AddOutputHull(ConvexHull hull, Parameters p, float voxelScale)
         {
-            var result = MakeHull(hull, _scale, _center);
-            if (result.Points != null)
+            var points = hull.Points;
+            var indices = hull.Indices;
+            if (p.ShrinkWrap || points.Count > p.MaxNumVerticesPerCH)
             {
-                result.MeshId = (uint)_convexHulls.Count;
-                _convexHulls.Add(result);
+                if (p.ShrinkWrap)
+                {
+                    points = new List<Vector3>(points.Count);
+                    foreach (var point in hull.Points)
+                    {
+                        var closest = point;
+                        _aabbTree.GetClosestPointWithinDistance(point, voxelScale, ref closest);
+                        points.Add(closest);
+                    }
+                }
+
+                var rebuilt = MakeHull(new ConvexHullInternal(points, HullDistanceTolerance, p.MaxNumVerticesPerCH));
+                if (rebuilt.Points == null)
+                {
+                    return;
+                }
+
+                points = rebuilt.Points;
+                indices = rebuilt.Indices;
             }
+
+            var scaled = new List<Vector3>(points.Count);
+            foreach (var point in points)
+            {
+                scaled.Add(point * _scale + _center);
+            }
+
+            var result = MakeHull(scaled, indices);
+            result.MeshId = (uint)_convexHulls.Count;
+            _convexHulls.Add(result);
         }
 
         /// <summary>
-        /// The hull's points mapped to p * scale + offset, with its faces as indices, its volume, the
-        /// centroid of that volume and its bounds; Points stays null when there is no hull.
+        /// The hull's vertex pool as points and its faces as indices; Points stays null when there is
+        /// no hull.
         /// </summary>
-        internal static ConvexHull MakeHull(ConvexHullInternal hull, float scale, Vector3 offset)
+        internal static ConvexHull MakeHull(ConvexHullInternal hull)
         {
-            var result = new ConvexHull();
             var pool = hull.GetVertexPool();
             var faces = hull.GetList();
             if (pool == null || pool.Length < 4 || faces.Count == 0)
             {
-                return result;
+                return new ConvexHull();
             }
 
-            var points = new List<Vector3>(pool.Length);
+            var indices = new List<int>(faces.Count * 3);
+            foreach (var face in faces)
+            {
+                indices.Add(face._index0);
+                indices.Add(face._index1);
+                indices.Add(face._index2);
+            }
+
+            return MakeHull(new List<Vector3>(pool), indices);
+        }
+
+        /// <summary>
+        /// A hull of the given points and faces with its volume, the centroid of that volume and its
+        /// bounds.
+        /// </summary>
+        private static ConvexHull MakeHull(List<Vector3> points, List<int> indices)
+        {
             var min = Vector3.one * float.MaxValue;
             var max = Vector3.one * float.MinValue;
-            foreach (var p in pool)
+            foreach (var point in points)
             {
-                var point = p * scale + offset;
-                points.Add(point);
                 min = Vector3.Min(min, point);
                 max = Vector3.Max(max, point);
             }
 
             // Each face and the first point span a tetrahedron whose signed volume is positive where
             // the face's outward normal points away from that point.
-            var indices = new List<int>(faces.Count * 3);
             var apex = points[0];
             double volume = 0;
             double cx = 0, cy = 0, cz = 0;
-            foreach (var face in faces)
+            for (var i = 0; i < indices.Count; i += 3)
             {
-                indices.Add(face._index0);
-                indices.Add(face._index1);
-                indices.Add(face._index2);
-
-                var a = points[face._index0];
-                var b = points[face._index1];
-                var c = points[face._index2];
+                var a = points[indices[i]];
+                var b = points[indices[i + 1]];
+                var c = points[indices[i + 2]];
                 double tetVolume = Vector3.Dot(a - apex, Vector3.Cross(b - apex, c - apex)) / 6.0;
                 volume += tetVolume;
                 var centroid = (apex + a + b + c) * 0.25f;
@@ -151,13 +203,15 @@ namespace Convexify
                 cz += tetVolume * centroid.z;
             }
 
-            result.Points = points;
-            result.Indices = indices;
-            result.Volume = volume;
-            result.Center = volume > 0 ? new Vector3((float)(cx / volume), (float)(cy / volume), (float)(cz / volume)) : apex;
-            result.MinBounds = min;
-            result.MaxBounds = max;
-            return result;
+            return new ConvexHull
+            {
+                Points = points,
+                Indices = indices,
+                Volume = volume,
+                Center = volume > 0 ? new Vector3((float)(cx / volume), (float)(cy / volume), (float)(cz / volume)) : apex,
+                MinBounds = min,
+                MaxBounds = max,
+            };
         }
     }
 }

@@ -89,6 +89,7 @@ namespace Convexify
     {
       Vector3 dir = to - start;
       float targetDst = dir.magnitude;
+      dir = dir.normalized;
 
       float w, v, u;
       w = v = u = faceSign = 0f;

@@ -46,9 +46,21 @@ namespace Convexify
             var root = new VoxelHull(volume);
 
             var hulls = new List<ConvexHull>();
-            if (root._convexHull.Points != null)
+            var pending = new Stack<VoxelHull>();
+            pending.Push(root);
+            while (pending.Count > 0)
             {
-                hulls.Add(root._convexHull);
+                var voxelHull = pending.Pop();
+                if (!voxelHull.IsComplete(p))
+                {
+                    voxelHull.Split(p, out var lower, out var upper);
+                    pending.Push(lower);
+                    pending.Push(upper);
+                }
+                else if (voxelHull._convexHull.Points != null)
+                {
+                    hulls.Add(voxelHull._convexHull);
+                }
             }
 
             foreach (var hull in hulls)

@@ -108,6 +108,14 @@ namespace Convexify.Tests
             Assert.False(tree.TraceRay(new Vector3(0.5f, 2f, 0.5f), new Vector3(0f, 1f, 0f), ref inside, ref outside));
             Assert.Equal(1u, inside);
             Assert.Equal(1u, outside);
+
+            // A segment hits only faces between its ends, and t is a distance.
+            float t = 0, faceSign = 0;
+            var hit = Vector3.zero;
+            Assert.True(tree.TraceRay(new Vector3(0.5f, 0.5f, -0.4f), new Vector3(0.5f, 0.5f, 0.1f), ref t, ref faceSign, ref hit));
+            Assert.Equal(0.4f, t, 4);
+            Assert.True((hit - new Vector3(0.5f, 0.5f, 0f)).magnitude < 1e-4f);
+            Assert.False(tree.TraceRay(new Vector3(0.5f, 0.5f, -3f), new Vector3(0.5f, 0.5f, -1f), ref t, ref faceSign, ref hit));
         }
     }
 }

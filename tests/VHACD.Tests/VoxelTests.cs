@@ -72,7 +72,8 @@ namespace Convexify.Tests
         {
             var decomposition = Compute(new Parameters { FillMode = fillMode, Resolution = 16 },
                                         Meshes.Box(Vector3.zero, s_size));
-            Assert.InRange(Meshes.TotalVolume(decomposition), 5.7, 6.5);
+            // SurfaceOnly takes the box as a hollow skin.
+            Assert.InRange(Meshes.TotalVolume(decomposition), fillMode == FillMode.SurfaceOnly ? 0.5 : 5.7, 6.5);
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using UnityEngine;
 
 namespace Convexify
@@ -19,6 +20,18 @@ namespace Convexify
         /// Relative distance below which ConvexHullInternal takes a point as lying on the hull.
         /// </summary>
         internal const double HullDistanceTolerance = 0.0001;
+
+        /// <summary>
+        /// Hulls whose bounds, grown by this much on every side, do not meet are costed by their
+        /// joint bounding box.
+        /// </summary>
+        private const float MergeBoundsMargin = 0.1f;
+
+        private static readonly Comparer<(double Cost, HullPair Pair)> s_lowestCostFirst =
+            Comparer<(double Cost, HullPair Pair)>.Create((x, y) =>
+                x.Cost != y.Cost ? x.Cost.CompareTo(y.Cost)
+                : x.Pair._hullA != y.Pair._hullA ? x.Pair._hullA.CompareTo(y.Pair._hullA)
+                : x.Pair._hullB.CompareTo(y.Pair._hullB));
 
         /// <summary>
         /// The result of the last Compute, a new list each time.
@@ -63,7 +76,7 @@ namespace Convexify
                 }
             }
 
-            foreach (var hull in hulls)
+            foreach (var hull in MergeHulls(hulls, p.MaxConvexHulls, root._convexHull.Volume))
             {
                 AddOutputHull(hull, p, volume._scale);
             }
@@ -114,6 +127,91 @@ namespace Convexify
                     _indices.Add(t);
                 }
             }
+        }
+
+        /// <summary>
+        /// Joins the pair of hulls with the lowest cost until no more than maxConvexHulls remain.
+        /// Pairs are named by mesh id; a pair that names a hull merged away is skipped.
+        /// </summary>
+        internal static List<ConvexHull> MergeHulls(List<ConvexHull> hulls, int maxConvexHulls, double rootVolume)
+        {
+            var live = new Dictionary<uint, ConvexHull>();
+            var queue = new SortedSet<(double Cost, HullPair Pair)>(s_lowestCostFirst);
+            uint nextId = 0;
+            foreach (var hull in hulls)
+            {
+                var numbered = hull;
+                numbered.MeshId = nextId++;
+                QueueCosts(numbered, live.Values, queue, rootVolume);
+                live.Add(numbered.MeshId, numbered);
+            }
+
+            while (live.Count > maxConvexHulls && queue.Count > 0)
+            {
+                var pair = queue.Min.Pair;
+                queue.Remove(queue.Min);
+                if (!live.TryGetValue(pair._hullA, out var a) || !live.TryGetValue(pair._hullB, out var b))
+                {
+                    continue;
+                }
+
+                live.Remove(a.MeshId);
+                live.Remove(b.MeshId);
+                var merged = MakeHull(new ConvexHullInternal(a.Points, b.Points, HullDistanceTolerance, int.MaxValue));
+                merged.MeshId = nextId++;
+                QueueCosts(merged, live.Values, queue, rootVolume);
+                live.Add(merged.MeshId, merged);
+            }
+
+            return new List<ConvexHull>(live.Values);
+        }
+
+        /// <summary>
+        /// Costs hull against each of others on worker threads and queues the pairs.
+        /// </summary>
+        private static void QueueCosts(ConvexHull hull, IEnumerable<ConvexHull> others,
+                                       SortedSet<(double Cost, HullPair Pair)> queue, double rootVolume)
+        {
+            var tasks = new List<CostTask>();
+            foreach (var other in others)
+            {
+                var task = new CostTask { _hullA = hull, _hullB = other };
+                task._task = Task.Run(() => task._concavity = Cost(task._hullA, task._hullB, rootVolume));
+                tasks.Add(task);
+            }
+
+            foreach (var task in tasks)
+            {
+                task._task.Wait();
+                queue.Add((task._concavity, new HullPair(task._hullA.MeshId, task._hullB.MeshId)));
+            }
+        }
+
+        /// <summary>
+        /// The volume that joining a and b adds to them, over rootVolume: by their joint hull, or by
+        /// their joint bounding box where their grown bounds do not meet.
+        /// </summary>
+        internal static double Cost(ConvexHull a, ConvexHull b, double rootVolume)
+        {
+            var meet = true;
+            for (var i = 0; i < 3; i++)
+            {
+                meet &= a.MinBounds[i] - MergeBoundsMargin <= b.MaxBounds[i] + MergeBoundsMargin &&
+                        b.MinBounds[i] - MergeBoundsMargin <= a.MaxBounds[i] + MergeBoundsMargin;
+            }
+
+            double joint;
+            if (meet)
+            {
+                joint = MakeHull(new ConvexHullInternal(a.Points, b.Points, HullDistanceTolerance, int.MaxValue)).Volume;
+            }
+            else
+            {
+                var size = Vector3.Max(a.MaxBounds, b.MaxBounds) - Vector3.Min(a.MinBounds, b.MinBounds);
+                joint = (double)size.x * size.y * size.z;
+            }
+
+            return Math.Abs(a.Volume + b.Volume - joint) / rootVolume;
         }
 
         /// <summary>

@@ -56,7 +56,7 @@ namespace Convexify.Tests
                 vertices[i] = new Vector3(v.x, v.y * 0.8f - v.z * 0.6f, v.y * 0.6f + v.z * 0.8f);
             }
 
-            var p = new Parameters { ShrinkWrap = false, MaxConvexHulls = 1 };
+            var p = new Parameters { ShrinkWrap = false, MinimumVolumePercentErrorAllowed = 100 };
             Assert.Contains(Compute(p, (vertices, indices)).ConvexHulls, h => h.Points.Count > 8);
             p.MaxNumVerticesPerCH = 8;
             var hulls = Compute(p, (vertices, indices)).ConvexHulls;

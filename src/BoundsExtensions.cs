@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace Convexify.Utils
@@ -7,6 +8,22 @@ namespace Convexify.Utils
         public static Bounds Bounds(Vector3 min, Vector3 max)
         {
             return new Bounds((min + max) * 0.5f, max - min);
+        }
+
+        /// <summary>
+        /// The bounds of the points.
+        /// </summary>
+        public static Bounds Bounds(List<Vector3> points)
+        {
+            var min = Vector3.one * float.MaxValue;
+            var max = Vector3.one * float.MinValue;
+            foreach (var point in points)
+            {
+                min = Vector3.Min(min, point);
+                max = Vector3.Max(max, point);
+            }
+
+            return Bounds(min, max);
         }
 
         /// <summary>

@@ -64,15 +64,7 @@ namespace Convexify
                 exponent = b._exponent;
             }
 
-            ulong carrier = 0;
-            for (var i = 3; i >= 0; i--)
-            {
-                ulong partial = sum[i] + other[i];
-                ulong nextCarrier = GoogolExtensions.CheckCarrier(sum[i], other[i]);
-                sum[i] = partial + carrier;
-                carrier = nextCarrier + GoogolExtensions.CheckCarrier(partial, carrier);
-            }
-
+            AddLimbs(sum, other);
             return FromSignedMantissa(sum, exponent);
         }
 
@@ -108,15 +100,7 @@ namespace Convexify
 
                 Array.Clear(scaled, 0, scaled.Length);
                 a.ScaleMantissa(scaled, b._mantissa[i], i);
-
-                ulong carrier = 0;
-                for (var j = 7; j >= 0; j--)
-                {
-                    ulong partial = product[j] + scaled[j];
-                    ulong nextCarrier = GoogolExtensions.CheckCarrier(product[j], scaled[j]);
-                    product[j] = partial + carrier;
-                    carrier = nextCarrier + GoogolExtensions.CheckCarrier(partial, carrier);
-                }
+                AddLimbs(product, scaled);
             }
 
             // Both factors lie in [2^253, 2^254), so the top four limbs carry all but the last bits
@@ -175,6 +159,21 @@ namespace Convexify
         public override string ToString()
         {
             return ((double)this).ToString(System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>
+        /// Adds addend to sum limb by limb, the carry moving from the last limb to the first.
+        /// </summary>
+        private static void AddLimbs(ulong[] sum, ulong[] addend)
+        {
+            ulong carrier = 0;
+            for (var i = sum.Length - 1; i >= 0; i--)
+            {
+                ulong partial = sum[i] + addend[i];
+                ulong nextCarrier = GoogolExtensions.CheckCarrier(sum[i], addend[i]);
+                sum[i] = partial + carrier;
+                carrier = nextCarrier + GoogolExtensions.CheckCarrier(partial, carrier);
+            }
         }
 
         /// <summary>

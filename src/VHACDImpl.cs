@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using Convexify.Utils;
 using UnityEngine;
 
 namespace Convexify
@@ -88,16 +89,9 @@ namespace Convexify
         /// </summary>
         private void CopyInputMesh(List<Vector3> vertices, List<int> indices)
         {
-            var min = Vector3.one * float.MaxValue;
-            var max = Vector3.one * float.MinValue;
-            foreach (var v in vertices)
-            {
-                min = Vector3.Min(min, v);
-                max = Vector3.Max(max, v);
-            }
-
-            var size = max - min;
-            _center = (min + max) * 0.5f;
+            var bounds = BoundsExtensions.Bounds(vertices);
+            var size = bounds.size;
+            _center = bounds.center;
             _scale = Math.Max(size.x, Math.Max(size.y, size.z));
             _indices = new List<Triangle>();
 
@@ -287,14 +281,7 @@ namespace Convexify
         /// </summary>
         private static ConvexHull MakeHull(List<Vector3> points, List<int> indices)
         {
-            var min = Vector3.one * float.MaxValue;
-            var max = Vector3.one * float.MinValue;
-            foreach (var point in points)
-            {
-                min = Vector3.Min(min, point);
-                max = Vector3.Max(max, point);
-            }
-
+            var bounds = BoundsExtensions.Bounds(points);
             // Each face and the first point span a tetrahedron whose signed volume is positive where
             // the face's outward normal points away from that point.
             var apex = points[0];
@@ -319,8 +306,8 @@ namespace Convexify
                 Indices = indices,
                 Volume = volume,
                 Center = volume > 0 ? new Vector3((float)(cx / volume), (float)(cy / volume), (float)(cz / volume)) : apex,
-                MinBounds = min,
-                MaxBounds = max,
+                MinBounds = bounds.min,
+                MaxBounds = bounds.max,
             };
         }
     }

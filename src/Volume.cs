@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Convexify.Utils;
 using UnityEngine;
 
 namespace Convexify
@@ -32,15 +33,9 @@ namespace Convexify
         public void Voxelize(List<Vector3> vertices, List<Triangle> triangles, int resolution, FillMode fillMode,
                              AABBTree tree)
         {
-            var min = Vector3.one * float.MaxValue;
-            var max = Vector3.one * float.MinValue;
-            foreach (var v in vertices)
-            {
-                min = Vector3.Min(min, v);
-                max = Vector3.Max(max, v);
-            }
-
-            var size = max - min;
+            var bounds = BoundsExtensions.Bounds(vertices);
+            var min = bounds.min;
+            var size = bounds.size;
             _scale = Math.Max(size.x, Math.Max(size.y, size.z)) / resolution;
             // Each side lies the same fraction of a voxel off a voxel centre, so the voxels reach at
             // most half a voxel past the mesh.

@@ -28,17 +28,6 @@ namespace Convexify
     /// </summary>
     private readonly VHACDImpl _vhacdImpl = new VHACDImpl();
 
-    /// <summary>
-    /// Reused by GenerateCollidersAsync and cleared at the start of every call. The capacity of 64
-    /// is only an initial size.
-    /// </summary>
-    private readonly List<Task> _bakeMeshTasks = new List<Task>(64);
-
-    /// <summary>
-    /// Kept in step with _bakeMeshTasks: entry i is the mesh whose bake task is entry i.
-    /// </summary>
-    private readonly List<Mesh> _tmpMeshes = new List<Mesh>(64);
-
     private readonly object _lock = new object();
 
     public VHACD()
@@ -177,6 +166,9 @@ namespace Convexify
       try
       {
         await Task.Run(() => { _vhacdImpl.Compute(vertices, indices, Parameters); });
+
+        // Read before Unlock, so a computation that starts right after cannot replace the hulls.
+        return new ConvexDecomposition(_vhacdImpl._convexHulls);
       }
       finally
       {
@@ -184,8 +176,6 @@ namespace Convexify
         // good.
         Unlock();
       }
-
-      return new ConvexDecomposition(_vhacdImpl._convexHulls);
     }
 
     /// <summary>
@@ -238,8 +228,10 @@ namespace Convexify
       List<Collider> result = new List<Collider>();
       List<ConvexHull> chs = convexDecomp.ConvexHulls;
 
-      _bakeMeshTasks.Clear();
-      _tmpMeshes.Clear();
+      // Local to each call, so calls that overlap on this object do not share them. Kept in step:
+      // entry i of tmpMeshes is the mesh whose bake task is entry i of bakeMeshTasks.
+      var bakeMeshTasks = new List<Task>(chs.Count);
+      var tmpMeshes = new List<Mesh>(chs.Count);
       for (int i = 0; i < chs.Count; i++)
       {
         var mesh = chs[i].GenerateMesh();
@@ -247,15 +239,15 @@ namespace Convexify
         // there. Physics.BakeMesh takes only the ID, so it can run on a worker thread.
         int meshID = mesh.GetInstanceID();
         var task = Task.Run(() => UnityEngine.Physics.BakeMesh(meshID, true));
-        _bakeMeshTasks.Add(task);
-        _tmpMeshes.Add(mesh);
+        bakeMeshTasks.Add(task);
+        tmpMeshes.Add(mesh);
       }
 
       // Every bake finishes before any collider is created, so each sharedMesh assignment below
       // uses an already baked mesh.
-      await Task.WhenAll(_bakeMeshTasks);
+      await Task.WhenAll(bakeMeshTasks);
 
-      // Loops over the same hull indices as the bake loop, so _tmpMeshes[i] belongs to hull i.
+      // Loops over the same hull indices as the bake loop, so tmpMeshes[i] belongs to hull i.
       // Zero-volume hulls are not skipped here.
       for (int i = 0; i < chs.Count; i++)
       {
@@ -263,7 +255,7 @@ namespace Convexify
           ? $"{target.name}-Collider-{i}"
           : $"Collider-{i}";
 
-        MeshCollider col = GenerateCollider(_tmpMeshes[i], name);
+        MeshCollider col = GenerateCollider(tmpMeshes[i], name);
         var go = col.gameObject;
 
         if (target)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using UnityEngine;
 using Xunit;
@@ -126,6 +127,16 @@ namespace Convexify.Tests
             Assert.True(collider.convex);
             Assert.False(collider.isTrigger);
             Assert.Equal(decomposition.ConvexHulls[0].Points.Count, MeshVertices(collider.sharedMesh).Count);
+
+            // Two calls on one object overlap; each builds its colliders from its own meshes. The
+            // overlap is a race, so it is tried a few times.
+            var manyHulls = new ConvexDecomposition(Enumerable.Repeat(decomposition.ConvexHulls[0], 32).ToList());
+            for (int i = 0; i < 3; i++)
+            {
+                var both = await Task.WhenAll(vhacd.GenerateCollidersAsync(manyHulls), vhacd.GenerateCollidersAsync(decomposition));
+                Assert.Equal(32, both[0].Count);
+                Assert.Single(both[1]);
+            }
         }
 
         [Fact]

@@ -73,7 +73,7 @@ namespace Convexify
     /// Recursion depth during Build. It goes up on entry and back down on exit, and _treeDepth
     /// keeps the maximum reached.
     /// </summary>
-    private uint s_depth;
+    private uint _depth;
 
     private FaceComparer _faceComparer;
 
@@ -263,9 +263,9 @@ namespace Convexify
       }
 
       // track max tree depth
-      ++s_depth;
+      ++_depth;
 
-      _treeDepth = Math.Max(_treeDepth, s_depth);
+      _treeDepth = Math.Max(_treeDepth, _depth);
 
       Bounds bounds = CalculateFaceBounds(faceStartIndex, numFaces);
 
@@ -296,7 +296,7 @@ namespace Convexify
         BuildRecursive(_nodes[nodeIndex]._childIndex + 1, (faceStartIndex + mid), numRight);
       }
 
-      --s_depth;
+      --_depth;
     }
 
     private void TraceRecursive(int nodeIndex, Vector3 start, Vector3 dir, ref float outT, ref float outU,
@@ -309,29 +309,29 @@ namespace Convexify
         // find closest node and intersect that first
         Node leftChild = _nodes[node._childIndex];
         Node rightChild = _nodes[node._childIndex + 1];
-        Span<float> s_dist = stackalloc float[2];
+        Span<float> distances = stackalloc float[2];
 
         // Reset before both box tests, so a missed box stays at MaxValue and sorts as the furthest
         // child.
-        s_dist[0] = s_dist[1] = float.MaxValue;
+        distances[0] = distances[1] = float.MaxValue;
 
-        AABBTreeUtils.IntersectRayAABB(start, dir, leftChild._extents, ref s_dist[0]);
-        AABBTreeUtils.IntersectRayAABB(start, dir, rightChild._extents, ref s_dist[1]);
+        AABBTreeUtils.IntersectRayAABB(start, dir, leftChild._extents, ref distances[0]);
+        AABBTreeUtils.IntersectRayAABB(start, dir, rightChild._extents, ref distances[1]);
 
         int closestChild = 0;
         int furthestChild = 1;
 
-        if (s_dist[1] < s_dist[0])
+        if (distances[1] < distances[0])
         {
           closestChild = 1;
           furthestChild = 0;
         }
 
         // Recurse into children nodes
-        if (s_dist[closestChild] < outT)
+        if (distances[closestChild] < outT)
           TraceRecursive(node._childIndex + closestChild, start, dir, ref outT, ref outU, ref outV, ref outW, ref faceSign, ref faceIndex);
 
-        if (s_dist[furthestChild] < outT)
+        if (distances[furthestChild] < outT)
           TraceRecursive(node._childIndex + furthestChild, start, dir, ref outT, ref outU, ref outV, ref outW, ref faceSign, ref faceIndex);
 
       }

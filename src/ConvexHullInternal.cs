@@ -479,10 +479,10 @@ namespace Convexify
 
             // Boxes are padded by 1e-3 so bounds stay conservative for the corner projections in
             // SupportVertex.
-            var ONE = Vector3.one * 1e-3f;
+            var padding = Vector3.one * 1e-3f;
 
-            node._box0 = boundMin - ONE;
-            node._box1 = boundMax + ONE;
+            node._box0 = boundMin - padding;
+            node._box1 = boundMax + padding;
 
             return node;
         }
@@ -511,13 +511,13 @@ namespace Convexify
             Vector3 dirPlane, bool removeEntry = true)
         {
             var stackPool = new float[VHACD_STACK_DEPTH_3D];
-            var стекNode = new ConvexHullAABBTreeNode[VHACD_STACK_DEPTH_3D];
+            var stackNode = new ConvexHullAABBTreeNode[VHACD_STACK_DEPTH_3D];
 
             var dir = dirPlane;
             var maxIndex = -1;
             var stackIndex = 1;
 
-            стекNode[0] = treePointer;
+            stackNode[0] = treePointer;
             stackPool[0] = 1e+20f;
 
             var maxProjection = -1e+20f;
@@ -534,7 +534,7 @@ namespace Convexify
 
                 if (stackPool[stackIndex] > maxProjection)
                 {
-                    var node = стекNode[stackIndex];
+                    var node = stackNode[stackIndex];
 
                     if (node.IsInnerNode())
                     {
@@ -555,21 +555,21 @@ namespace Convexify
                         if (cornerProject1 >= cornerProject0)
                         {
                             stackPool[stackIndex] = cornerProject0;
-                            стекNode[stackIndex] = node._left;
+                            stackNode[stackIndex] = node._left;
                             stackIndex++;
 
                             stackPool[stackIndex] = cornerProject1;
-                            стекNode[stackIndex] = node._right;
+                            stackNode[stackIndex] = node._right;
                             stackIndex++;
                         }
                         else
                         {
                             stackPool[stackIndex] = cornerProject1;
-                            стекNode[stackIndex] = node._right;
+                            stackNode[stackIndex] = node._right;
                             stackIndex++;
 
                             stackPool[stackIndex] = cornerProject0;
-                            стекNode[stackIndex] = node._left;
+                            stackNode[stackIndex] = node._left;
                             stackIndex++;
                         }
                     }

@@ -40,10 +40,10 @@ namespace Convexify
         /// An all-zero mantissa stops at -256 and is left unchanged.
         /// </summary>
         internal static int NormalizeMantissa(ulong[] mantissa) {
-            var exponent = (int) 0;
+            var exponent = 0;
 
             // Bit 62 set means the value is one bit too wide, so it is shifted right once.
-            if (((long) (mantissa[0] << 1)) < 0)
+            if ((long) (mantissa[0] << 1) < 0)
             {
                 exponent = 1;
                 ShiftRightMantissa(mantissa, 1);
@@ -52,15 +52,15 @@ namespace Convexify
             {
                 // Whole-word shifts first, at most four (4 × -64 = -256), so an all-zero mantissa
                 // cannot loop forever.
-                while (((mantissa[0] == 0) && (exponent > -256)))
+                while (mantissa[0] == 0 && exponent > -256)
                 {
-                    for (var i = (int) 1; (i < 4); i = (i + 1))
+                    for (var i = 1; i < 4; i++)
                     {
                         mantissa[i - 1] = mantissa[i];
                     }
 
                     mantissa[3] = 0;
-                    exponent = exponent - 64;
+                    exponent -= 64;
                 }
 
                 // Skipped for all-zero input, where LeadingZeros would give no usable count.
@@ -72,27 +72,27 @@ namespace Convexify
                     if (zeros > 0)
                     {
                         ulong carrier = 0;
-                        for (var i = (int) 3; (i >= 0); i = (i - 1))
+                        for (var i = 3; i >= 0; i--)
                         {
                             var m = mantissa[i];
-                            mantissa[i] = ((m << zeros) | carrier);
-                            carrier = (m >> (64 - zeros));
+                            mantissa[i] = (m << zeros) | carrier;
+                            carrier = m >> (64 - zeros);
                         }
 
-                        exponent = exponent - zeros;
+                        exponent -= zeros;
                     }
                     else if (zeros < 0)
                     {
                         ulong carrier = 0;
                         var remainder = -zeros;
-                        for (var i = (int) 0; (i < 4); i = (i + 1))
+                        for (var i = 0; i < 4; i++)
                         {
                             var m = mantissa[i];
-                            mantissa[i] = ((m >> remainder) | carrier);
-                            carrier = (m << (64 - remainder));
+                            mantissa[i] = (m >> remainder) | carrier;
+                            carrier = m << (64 - remainder);
                         }
 
-                        exponent = exponent - zeros;
+                        exponent -= zeros;
                     }
                 }
             }
@@ -106,36 +106,34 @@ namespace Convexify
         /// </summary>
         internal static void ShiftRightMantissa(ulong[] mantissa, int bits) {
             ulong carrier = 0;
-            if (((long) mantissa[0] < 0))
+            if ((long) mantissa[0] < 0)
             {
                 carrier = ulong.MaxValue;
             }
 
-            while ((bits >= 64))
+            while (bits >= 64)
             {
-                for (var i = (int) 2; (i >= 0); i = (i - 1))
+                for (var i = 2; i >= 0; i--)
                 {
                     mantissa[i + 1] = mantissa[i];
                 }
 
                 mantissa[0] = carrier;
-                bits = (bits - 64);
+                bits -= 64;
             }
 
             // The guard keeps the shift count at 1..63. A shift by 64 would be masked to 0 in C#
             // and would corrupt the carry.
-            if ((bits > 0))
+            if (bits > 0)
             {
                 carrier <<= (64 - bits);
-                for (var i = (int) 0; (i < 4); i = (i + 1))
+                for (var i = 0; i < 4; i++)
                 {
                     var m = mantissa[i];
-                    mantissa[i] = ((m >> bits) | carrier);
-                    carrier = (m << (64 - bits));
+                    mantissa[i] = (m >> bits) | carrier;
+                    carrier = m << (64 - bits);
                 }
             }
-
-            return;
         }
 
         /// <summary>
@@ -143,13 +141,13 @@ namespace Convexify
         /// 1.
         /// </summary>
         internal static ulong CheckCarrier(ulong a, ulong b) {
-            return ((ulong.MaxValue - b) < a ? 1ul : 0);
+            return ulong.MaxValue - b < a ? 1ul : 0;
         }
 
-        private static void VHACD_COUNTBIT(ulong mask, int add, ref ulong a, ref int n) {
-            var b = (a & mask);
-            n = n + (b > 0 ? 0 : add);
-            a = (b > 0 ? b : (a & ~mask));
+        private static void CountBit(ulong mask, int add, ref ulong a, ref int n) {
+            var b = a & mask;
+            n += b > 0 ? 0 : add;
+            a = b > 0 ? b : a & ~mask;
         }
 
         /// <summary>
@@ -158,12 +156,12 @@ namespace Convexify
         /// </summary>
         internal static int LeadingZeros(ulong a) {
             var n = 0;
-            VHACD_COUNTBIT(0xffffffff00000000, 32, ref a, ref n);
-            VHACD_COUNTBIT(0xffff0000ffff0000, 16, ref a, ref n);
-            VHACD_COUNTBIT(0xff00ff00ff00ff00, 8, ref a, ref n);
-            VHACD_COUNTBIT(0xf0f0f0f0f0f0f0f0, 4, ref a, ref n);
-            VHACD_COUNTBIT(0xcccccccccccccccc, 2, ref a, ref n);
-            VHACD_COUNTBIT(0xaaaaaaaaaaaaaaaa, 1, ref a, ref n);
+            CountBit(0xffffffff00000000, 32, ref a, ref n);
+            CountBit(0xffff0000ffff0000, 16, ref a, ref n);
+            CountBit(0xff00ff00ff00ff00, 8, ref a, ref n);
+            CountBit(0xf0f0f0f0f0f0f0f0, 4, ref a, ref n);
+            CountBit(0xcccccccccccccccc, 2, ref a, ref n);
+            CountBit(0xaaaaaaaaaaaaaaaa, 1, ref a, ref n);
             return n;
         }
 
@@ -173,25 +171,22 @@ namespace Convexify
         /// </summary>
         internal static void ExtendedMultiply(ulong a, ulong b, out ulong high, out ulong low)
         {
-            var bL = (b & 0xffffffff);
-            var bH = (b >> 32);
-            var aL = (a & 0xffffffff);
-            var aH = (a >> 32);
-            var l = (bL * aL);
-            var m = (bH * aL);
-            var n = (bL * aH);
+            var bL = b & 0xffffffff;
+            var bH = b >> 32;
+            var aL = a & 0xffffffff;
+            var aH = a >> 32;
+            var l = bL * aL;
+            var m = bH * aL;
+            var n = bL * aH;
             // The cross terms m + n can exceed 64 bits. That carry is bit 96 of the product, so it
             // goes to bit 32 of the high word.
             var mnCarrier = CheckCarrier(m, n);
-            var mn = (m + n);
-            var mnl = (mn << 32);
+            var mn = m + n;
+            var mnl = mn << 32;
             var mnh = mnCarrier << 32 | (mn >> 32);
             var h = (bH * aH) + mnh;
-            var ll = (l + mnl);
-            var llCarrier = CheckCarrier(l, mnl);
-            var hh = (h + llCarrier);
-            low = ll;
-            high = hh;
+            low = l + mnl;
+            high = h + CheckCarrier(l, mnl);
         }
 
         /// <summary>
@@ -201,16 +196,16 @@ namespace Convexify
         internal static void ScaleMantissa(this Googol A, ulong[] dst, ulong scale, int baseIndex)
         {
             ulong carrier = 0;
-            for (var i = (int) 3; (i >= 0); i = (i - 1))
+            for (var i = 3; i >= 0; i--)
             {
-                if ((A._mantissa[i] != 0))
+                if (A._mantissa[i] != 0)
                 {
                     ExtendedMultiply(scale, A._mantissa[i], out var hi, out var low);
-                    var temp = (low + carrier);
+                    var temp = low + carrier;
                     carrier = CheckCarrier(low, carrier);
                     // hi is at most 2^64 - 2 and the carry is at most 1, so this sum cannot wrap.
-                    carrier = (carrier + hi);
-                    dst[baseIndex + i+1] = temp;
+                    carrier += hi;
+                    dst[baseIndex + i + 1] = temp;
                 }
                 else
                 {
@@ -355,7 +350,7 @@ namespace Convexify
             int index = 0;
             found = false;
             KdTreeNode node = null;
-            double distance = 0f;
+            double distance = 0;
             if (Search(pos, radius, 1, ref node, ref distance) != 0) {
                 index = node.GetIndex();
                 found = true;

@@ -145,8 +145,6 @@ namespace Convexify
 
         private void BuildHull(List<Vector3> inputVertices, double distTol, int maxVertexCount)
         {
-            var maxEdgeCount = Math.Max(inputVertices.Count / 4, 4);
-
             var points = inputVertices.ToArray();
 
             var uniqueCount = InitVertexArray(points);
@@ -162,8 +160,6 @@ namespace Convexify
         private void BuildMergedHull(List<Vector3> verts1, List<Vector3> verts2, double distTol, int maxVertexCount)
         {
             var count = verts1.Count + verts2.Count;
-
-            var maxEdgeCount = Math.Max(count / 4, 4);
 
             var points = new Vector3[count];
             verts1.CopyTo(points, 0);
@@ -206,9 +202,7 @@ namespace Convexify
         /// </summary>
         private int InitVertexArray(Vector3[] points)
         {
-            var uniqueCount = 0;
-
-            _tree = BuildTreeOld(points, out uniqueCount);
+            _tree = BuildTreeOld(points, out var uniqueCount);
 
             if (uniqueCount < 4)
             {
@@ -422,7 +416,7 @@ namespace Convexify
                     }
                 }
 
-                centroid /= (float) count;
+                centroid /= count;
                 var x = centroid[index];
 
                 var i0 = startIndex;
@@ -501,19 +495,18 @@ namespace Convexify
         }
 
         /// <summary>
-        /// Branch-and-bound search for the unmarked point with the largest projection on dirPlane.
+        /// Branch-and-bound search for the unmarked point with the largest projection on dir.
         /// The stack holds each subtree's upper bound, so subtrees that cannot beat the current
         /// best are skipped. Returns -1 when no unmarked point remains. When removeEntry is set,
         /// marked indices are dropped from their leaves, and an emptied leaf is unlinked; that can
         /// replace the root through treePointer.
         /// </summary>
         private int SupportVertex(ref ConvexHullAABBTreeNode treePointer, Vector3[] points,
-            Vector3 dirPlane, bool removeEntry = true)
+            Vector3 dir, bool removeEntry = true)
         {
             var stackPool = new float[VHACD_STACK_DEPTH_3D];
             var stackNode = new ConvexHullAABBTreeNode[VHACD_STACK_DEPTH_3D];
 
-            var dir = dirPlane;
             var maxIndex = -1;
             var stackIndex = 1;
 
@@ -700,9 +693,7 @@ namespace Convexify
             // so all existing faces are processed before newly created ones.
             while ((faceArray.Count != 0) && count != 0 && maxVertexCount > 0)
             {
-                var faceNode = faceArray[faceArray.Count - 1];
-
-                var face = faceNode;
+                var face = faceArray[faceArray.Count - 1];
 
                 var plane = face.GetPlaneEquation(_points, out var isValid);
                 var i = 0;
@@ -719,7 +710,7 @@ namespace Convexify
                 // orientation test also agrees that it lies outside the face.
                 if (isValid && dist >= distTol && face.Evalue(_points, p) < 0)
                 {
-                    stack.Push(faceNode);
+                    stack.Push(face);
 
                     visibleFaces.Clear();
 
@@ -727,14 +718,11 @@ namespace Convexify
                     // keeps each face from being collected twice.
                     while (stack.Count != 0)
                     {
-                        var topNode = stack.Peek();
-
-                        var faceTop = topNode;
-                        stack.Pop();
+                        var faceTop = stack.Pop();
 
                         if (faceTop._mark == 0 && faceTop.Evalue(_points, p) < 0.0)
                         {
-                            visibleFaces.Add(topNode);
+                            visibleFaces.Add(faceTop);
                             faceTop._mark = 1;
 
                             foreach (var link in faceTop)
@@ -752,14 +740,11 @@ namespace Convexify
 
                     newFaces.Clear();
 
-                    foreach (var visibleNode in visibleFaces)
+                    foreach (var visibleFace in visibleFaces)
                     {
-                        var visibleFace = visibleNode;
-
                         for (var j = 0; j < 3; j++)
                         {
-                            var adjFaceTwin = visibleFace.Twin(j);
-                            var adjFace = adjFaceTwin;
+                            var adjFace = visibleFace.Twin(j);
 
                             // An unmarked neighbour lies on the horizon; each horizon edge gets a
                             // new face fanning out from the new vertex, and its twin1 becomes the
@@ -769,23 +754,21 @@ namespace Convexify
                                 var i0 = j;
                                 var i1 = j == 2 ? 0 : j + 1;
 
-                                var newFaceNode = AddFace(activeCount, visibleFace.Index(i0), visibleFace.Index(i1));
+                                var newFace = AddFace(activeCount, visibleFace.Index(i0), visibleFace.Index(i1));
 
-                                faceArray.Insert(0, newFaceNode);
+                                faceArray.Insert(0, newFace);
 
-                                var newFace = newFaceNode;
-
-                                newFace._twin1 = adjFaceTwin;
+                                newFace._twin1 = adjFace;
 
                                 for (var k = 0; k < 3; k++)
                                 {
-                                    if ((object) adjFace.Twin(k) == visibleNode)
+                                    if (adjFace.Twin(k) == visibleFace)
                                     {
-                                        adjFace.SetTwin(k, newFaceNode);
+                                        adjFace.SetTwin(k, newFace);
                                     }
                                 }
 
-                                newFaces.Add(newFaceNode);
+                                newFaces.Add(newFace);
                             }
                         }
                     }
@@ -794,30 +777,27 @@ namespace Convexify
                     // shared vertex index to link twin0 and twin2.
                     for (var j = 0; j < newFaces.Count - 1; j++)
                     {
-                        var faceNodeA = newFaces[j];
-                        var faceA = faceNodeA;
+                        var faceA = newFaces[j];
 
                         for (var k = j + 1; k < newFaces.Count; k++)
                         {
-                            var faceNodeB = newFaces[k];
-                            var faceB = faceNodeB;
+                            var faceB = newFaces[k];
 
                             if (faceA.Index(2) == faceB.Index(1))
                             {
-                                faceA._twin2 = faceNodeB;
-                                faceB._twin0 = faceNodeA;
+                                faceA._twin2 = faceB;
+                                faceB._twin0 = faceA;
                                 break;
                             }
                         }
 
                         for (var k = j + 1; k < newFaces.Count; k++)
                         {
-                            var faceNodeB = newFaces[k];
-                            var faceB = faceNodeB;
+                            var faceB = newFaces[k];
                             if (faceA.Index(1) == faceB.Index(2))
                             {
-                                faceA._twin0 = faceNodeB;
-                                faceB._twin2 = faceNodeA;
+                                faceA._twin0 = faceB;
+                                faceB._twin2 = faceA;
                                 break;
                             }
                         }
@@ -840,7 +820,7 @@ namespace Convexify
                 }
                 else
                 {
-                    var i0 = faceArray.FindIndex(f => f == faceNode);
+                    var i0 = faceArray.FindIndex(f => f == face);
                     if (i0 != -1)
                     {
                         faceArray.RemoveAt(i0);

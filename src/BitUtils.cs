@@ -5,7 +5,7 @@ namespace Convexify.Utils
         /// <summary>
         /// v with its log2(size) low bits in reverse order; size is a power of two.
         /// </summary>
-        public static int dBitReversal(int v, int size)
+        public static int BitReversal(int v, int size)
         {
             int result = 0;
             for (int bit = 1; bit < size; bit <<= 1)

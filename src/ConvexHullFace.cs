@@ -35,8 +35,7 @@ namespace Convexify
             var a = pointArray[_index2] - vertex0;
             var b = vertex1 - vertex0;
             var c = point - vertex0;
-            double error;
-            var det = VHACDUtils.Determinant3x3(a, b, c, out error);
+            var det = VHACDUtils.Determinant3x3(a, b, c, out var error);
             var errbound = 5.960464477539063E-08;
             var tol = error * errbound;
             if (Math.Abs(det) > tol)
@@ -53,9 +52,7 @@ namespace Convexify
             var eB = exactPoint1 - exactPoint0;
             var eC = exactPoint - exactPoint0;
 
-            double tmp;
-
-            return (double) VHACDUtils.Determinant3x3(eA, eB, eC, out tmp);
+            return (double) VHACDUtils.Determinant3x3(eA, eB, eC, out _);
         }
 
         /// <summary>

@@ -88,7 +88,7 @@ namespace Convexify
                     var n = new Plane(p0, p1, p2);
                     // Bit-reversed slot order spreads consecutive directions across the sphere, so
                     // early indices in the seeding loops point in very different directions.
-                    var i = BitUtils.dBitReversal(count, _normal.Length);
+                    var i = BitUtils.BitReversal(count, _normal.Length);
 
                     _normal[i] = n.normal.normalized;
                     count++;
@@ -202,7 +202,7 @@ namespace Convexify
         /// </summary>
         private int InitVertexArray(Vector3[] points)
         {
-            _tree = BuildTreeOld(points, out var uniqueCount);
+            _tree = BuildTree(points, out var uniqueCount);
 
             if (uniqueCount < 4)
             {
@@ -342,7 +342,7 @@ namespace Convexify
             return uniqueCount;
         }
 
-        private ConvexHullAABBTreeNode BuildTreeOld(Vector3[] points, out int uniqueCount)
+        private ConvexHullAABBTreeNode BuildTree(Vector3[] points, out int uniqueCount)
         {
             uniqueCount = GetUniquePoints(points);
 
